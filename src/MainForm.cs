@@ -29,10 +29,10 @@ namespace HanaEditor {
         private readonly List<object[]> _rows = new List<object[]>();
 
         public MainForm() {
-            // BaseDirectory ends in a backslash. Without the trim, Path.GetDirectoryName would
-            // return the same folder instead of its parent, and the parent guesses in LoadConfig
-            // would not step up.
-            _here = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+            // BaseDirectory ends in a separator (a backslash on Windows, a slash under Mono).
+            // Without the trim, Path.GetDirectoryName would return the same folder instead of its
+            // parent, and the parent guesses in LoadConfig would not step up.
+            _here = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
             _workDir = Path.Combine(Path.Combine(_here, "work"), "scr");
             _gameDir = LoadConfig();
 
@@ -77,7 +77,8 @@ namespace HanaEditor {
             btnBuild.Click += delegate { ApplyToGame(); };
             top.Controls.Add(btnBuild);
 
-            // 日志放最底部（Dock Bottom，先加入以便后续 Fill 不会盖住它）
+            // 日志放最底部（Dock Bottom）。WinForms 从最后加入的控件开始停靠，
+            // 所以 Fill 控件加入后要 BringToFront，才只占其余控件剩下的空间
             _log = new TextBox {
                 Dock = DockStyle.Bottom, Height = 140, Multiline = true,
                 ScrollBars = ScrollBars.Vertical, ReadOnly = true,
@@ -90,6 +91,7 @@ namespace HanaEditor {
                 Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, SplitterDistance = 520
             };
             Controls.Add(split);
+            split.BringToFront();
 
             _list = new ListView {
                 Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true,
@@ -118,6 +120,7 @@ namespace HanaEditor {
                 if (e.Control && e.KeyCode == Keys.Return) { UpdateLine(); e.SuppressKeyPress = true; }
             };
             editPanel.Controls.Add(_txtEdit);
+            _txtEdit.BringToFront();
 
             var editBar = new Panel { Dock = DockStyle.Bottom, Height = 34 };
             var btnUpdate = new Button { Text = "更新此行", Left = 0, Top = 4, Width = 90 };
@@ -211,10 +214,11 @@ namespace HanaEditor {
         private static readonly Encoding Sjis;
         /// <summary>
         /// On .NET Framework, code pages 936 (GBK) and 932 (Shift-JIS) are available without
-        /// registering an encoding provider.
+        /// registering an encoding provider. GBK throws on what it cannot hold instead of writing
+        /// or reading '?', so UpdateLine can refuse such text and Decode can fall back.
         /// </summary>
         static MainForm() {
-            Gbk = Encoding.GetEncoding(936);
+            Gbk = Encoding.GetEncoding(936, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
             Sjis = Encoding.GetEncoding(932);
         }
 
@@ -293,9 +297,9 @@ namespace HanaEditor {
                     start = i + 1;
                 }
             }
-            // A file ending in CRLF leaves start == raw.Length, so no empty last line is added.
-            // Joining with CRLF between lines then writes the file without that final CRLF.
-            if (start < raw.Length) {
+            // A file ending in CRLF leaves start == raw.Length and gets an empty last line, so
+            // joining with CRLF between lines gives the final CRLF back. An empty file stays empty.
+            if (raw.Length > 0) {
                 var tail = new byte[raw.Length - start];
                 Array.Copy(raw, start, tail, 0, tail.Length);
                 parts.Add(tail);
