@@ -46,7 +46,7 @@ namespace HanaEditor {
         public byte[] Rebuild(Dictionary<string, byte[]> repl) {
             var names = new List<byte[]>();
             var datas = new List<byte[]>();
-            uint off = 4;
+            uint off = 4;      // 先累计头部长度，写头部时再作为各条目数据的偏移
             foreach (PazEntry e in Entries) {
                 byte[] d;
                 if (!repl.TryGetValue(e.NameStr, out d)) d = _data[e];
