@@ -224,6 +224,8 @@ namespace HanaEditor {
 
         private void LoadScripts() {
             _files.Clear();
+            // 重新载入后旧的文件对象已不在列表里，选中行作废，免得「更新此行」改到它们
+            _curFile = null; _curMsg = null;
             if (!Directory.Exists(_workDir)) {
                 Say("脚本目录不存在：" + _workDir);
                 RefreshList();
@@ -319,6 +321,9 @@ namespace HanaEditor {
 
         // ================= 显示 =================
         private static string Decode(byte[] b) {
+            // Shift-JIS 的日文字节多半也是合法的 GBK，GBK 解码不会出错；按 Shift-JIS 读出假名的就当日文
+            string jp = Sjis.GetString(b);
+            if (HasKana(jp)) return jp;
             try { return Gbk.GetString(b); }
             catch { try { return Sjis.GetString(b); } catch { return Sjis.GetString(b); } }
         }

@@ -97,6 +97,14 @@ public class MainFormTests {
     private static byte[] Stub(string name) { return File.ReadAllBytes(Path.Combine(Stubs, "work/scr/" + name)); }
     private static byte[] Work(string name) { return File.ReadAllBytes(Path.Combine(Here, "work/scr/" + name)); }
 
+    // sys.inc 以 CRLF 结尾，追加的是它的第 4 行
+    private static void AppendToSysInc(Encoding enc, string line) {
+        using (var s = new FileStream(Path.Combine(Here, "work/scr/sys.inc"), FileMode.Append)) {
+            byte[] b = enc.GetBytes(line);
+            s.Write(b, 0, b.Length);
+        }
+    }
+
     [Fact]
     public void OpenListsEveryMessageLine() {
         using (var f = Open()) {
@@ -172,13 +180,14 @@ public class MainFormTests {
     [Fact]
     public void ReloadRescansTheScripts() {
         using (var f = Open()) {
-            using (var s = new FileStream(Path.Combine(Here, "work/scr/sys.inc"), FileMode.Append)) {
-                byte[] b = Gbk.GetBytes(".message 91 0 ロードしました。");
-                s.Write(b, 0, b.Length);
-            }
+            Edit(f, 1, "【由依】「今天也是晴天。」");
+            AppendToSysInc(Gbk, ".message 91 0 ロードしました。");
             Btn(f, "刷新").PerformClick();
             Assert.Equal(7, f.RowCount);
             Assert.Equal("sys.inc|4|未译|ロードしました。", Rows(f)[6]);
+            // 刷新前选中的行已作废：更新此行不能改到旧对象还报「已更新」
+            Btn(f, "更新此行").PerformClick();
+            Assert.DoesNotContain("已更新", Get<TextBox>(f, "_log").Text);
         }
     }
 
@@ -204,10 +213,13 @@ public class MainFormTests {
 
     [Fact]
     public void OnlyUntranslatedShowsKanaLines() {
+        // 还没动过的行可能仍是游戏原来的 Shift-JIS 字节
+        AppendToSysInc(Encoding.GetEncoding(932), ".message 91 0 ロードしました。");
         using (var f = Open()) {
             Get<CheckBox>(f, "_chkJp").Checked = true;
-            Assert.Equal(3, f.RowCount);
+            Assert.Equal(4, f.RowCount);
             Assert.All(Rows(f), r => Assert.Contains("|未译|", r));
+            Assert.Equal("sys.inc|4|未译|ロードしました。", Rows(f)[3]);
         }
     }
 
