@@ -325,7 +325,7 @@ namespace HanaEditor {
             string jp = Sjis.GetString(b);
             if (HasKana(jp)) return jp;
             try { return Gbk.GetString(b); }
-            catch { try { return Sjis.GetString(b); } catch { return Sjis.GetString(b); } }
+            catch { return Sjis.GetString(b); }
         }
 
         // 含假名说明还没翻译过
