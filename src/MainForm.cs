@@ -67,10 +67,10 @@ namespace HanaEditor {
             _chkJp.CheckedChanged += delegate { RefreshList(); };
             top.Controls.Add(_chkJp);
 
-            var btnApply = new Button { Text = "保存脚本", Left = 1040, Top = 7, Width = 90,
-                                        Anchor = AnchorStyles.Top | AnchorStyles.Right };
-            btnApply.Click += delegate { SaveScripts(); };
-            top.Controls.Add(btnApply);
+            var btnSave = new Button { Text = "保存脚本", Left = 1040, Top = 7, Width = 90,
+                                       Anchor = AnchorStyles.Top | AnchorStyles.Right };
+            btnSave.Click += delegate { SaveScripts(); };
+            top.Controls.Add(btnSave);
 
             var btnBuild = new Button { Text = "应用并写入游戏", Left = 900, Top = 7, Width = 130,
                                         Anchor = AnchorStyles.Top | AnchorStyles.Right };
@@ -157,18 +157,18 @@ namespace HanaEditor {
                 }
                 if (File.Exists(cfg)) {
                     string txt = File.ReadAllText(cfg, Encoding.UTF8);
-                    var sm = System.Text.RegularExpressions.Regex.Match(
+                    var jsonMatch = System.Text.RegularExpressions.Regex.Match(
                         txt, "\"game_dir\"\\s*:\\s*\"([^\"]*)\"");
-                    if (sm.Success && sm.Groups[1].Value.Length > 0) {
+                    if (jsonMatch.Success && jsonMatch.Groups[1].Value.Length > 0) {
                         // Only the \\ and \/ escapes are undone. This matches what SaveConfig
                         // writes, where backslashes are the only thing escaped.
-                        string v = sm.Groups[1].Value.Replace("\\\\", "\\").Replace("\\/", "/");
+                        string v = jsonMatch.Groups[1].Value.Replace("\\\\", "\\").Replace("\\/", "/");
                         // A JSON value is accepted only if it points somewhere real. Otherwise the
                         // ini-style pattern is tried on the same text.
                         if (Directory.Exists(v) || File.Exists(Path.Combine(v, "scr.paz"))) return v;
                     }
-                    var rm = System.Text.RegularExpressions.Regex.Match(txt, "game_dir=([^\\r\\n]+)");
-                    if (rm.Success) return rm.Groups[1].Value.Trim();
+                    var iniMatch = System.Text.RegularExpressions.Regex.Match(txt, "game_dir=([^\\r\\n]+)");
+                    if (iniMatch.Success) return iniMatch.Groups[1].Value.Trim();
                 }
             } catch { }
             // 常见位置
@@ -350,7 +350,7 @@ namespace HanaEditor {
             _list.Items.Clear();
             _rows.Clear();
 
-            string fidx = _cbFile.Text;
+            string fileName = _cbFile.Text;
             string kw = _txtSearch.Text.Trim();
             bool onlyJp = _chkJp.Checked;
             int untrans = 0;
@@ -358,7 +358,7 @@ namespace HanaEditor {
             foreach (var s in _files) {
                 // An empty combo text means nothing is selected yet, and it shows all files, like
                 // "(全部)".
-                if (fidx != "(全部)" && fidx != "" && fidx != s.Name) continue;
+                if (fileName != "(全部)" && fileName != "" && fileName != s.Name) continue;
                 foreach (var m in s.Msgs) {
                     string txt = Decode(m.Body);
                     bool jp = HasKana(txt);
