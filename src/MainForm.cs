@@ -262,8 +262,7 @@ namespace HanaEditor {
                     Array.Copy(line, pre, p3 + 1);
                     byte[] body = new byte[line.Length - p3 - 1];
                     Array.Copy(line, p3 + 1, body, 0, body.Length);
-                    var ml = new MsgLine { LineIndex = i, Prefix = pre, Body = body };
-                    sf.Msgs.Add(ml);
+                    sf.Msgs.Add(new MsgLine { LineIndex = i, Prefix = pre, Body = body });
                 }
                 _files.Add(sf);
             }
@@ -367,9 +366,8 @@ namespace HanaEditor {
                     // decoded body only, not the name prefix.
                     if (kw.Length > 0 && txt.IndexOf(kw, StringComparison.OrdinalIgnoreCase) < 0) continue;
                     if (jp) untrans++;
-                    var it = new ListViewItem(new[] {
-                        s.Name, (m.LineIndex + 1).ToString(), jp ? "未译" : "", txt });
-                    _list.Items.Add(it);
+                    _list.Items.Add(new ListViewItem(new[] {
+                        s.Name, (m.LineIndex + 1).ToString(), jp ? "未译" : "", txt }));
                     // _rows must stay index-aligned with _list.Items. OnSelect maps a selected
                     // index straight to its (file, message) pair.
                     _rows.Add(new object[] { s, m });
