@@ -244,8 +244,8 @@ namespace HanaEditor {
                 // 切分 .message 行：前缀 = 行首到第三个空格（含）
                 for (int i = 0; i < sf.Lines.Length; i++) {
                     byte[] line = sf.Lines[i];
-                    // This is a cheap first test before StartsWith checks all 9 bytes of ".message
-                    // ".
+                    // This is a cheap first test before StartsWith checks all 9 bytes of
+                    // ".message ".
                     if (line.Length < 8 || line[0] != (byte)'.') continue;
                     if (!StartsWith(line, ".message ")) continue;
                     // 找后两个空格
