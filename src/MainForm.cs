@@ -324,7 +324,7 @@ namespace HanaEditor {
             string jp = Sjis.GetString(b);
             if (HasKana(jp)) return jp;
             try { return Gbk.GetString(b); }
-            catch { return Sjis.GetString(b); }
+            catch { return jp; }
         }
 
         // 含假名说明还没翻译过
